@@ -81,8 +81,8 @@ namespace JALMENO.ModbusOPC
                     // polled.
                     if (moniterItems != null && moniterItems.Count() > 0)
                     {
-                        MoniterItems.Clear();
-                        MoniterItems.AddRange(moniterItems.ToArray());
+                        // A new list, so that a poll pass still walking the old one is not disturbed.
+                        MoniterItems = new List<OpcItem>(moniterItems);
                     }
                 }
             }
@@ -105,15 +105,17 @@ namespace JALMENO.ModbusOPC
             try
             {
                 Connected = false;
-                // A fresh client is built on every call; UnitIdentifier must be set before Connect
-                // so requests go to the configured slave.
+                // A fresh client is built on every call, and the one from an earlier call is closed;
+                // UnitIdentifier must be set before Connect so requests go to the configured slave.
+                Plc?.Disconnect();
                 Plc = new ModbusClient(IP, Port);
                 Plc.UnitIdentifier = SlaveId;
                 Plc.Connect();
                 Connected = true;
                 Logger.Info($"【{ServerName}】{IP}连接成功。");
-                // Each successful call starts another poll thread; IsRunMonitor is always true
-                // here, so calling Connect twice gives two loops.
+                // Each successful call starts a poll thread, also after Release or Stop; a loop from an
+                // earlier call ends at its next turn, as only the newest thread keeps polling.
+                StopMoniter = false;
                 if (IsRunMonitor)
                 {
                     monitreThread = new Thread(ItemMoniter) { IsBackground = true };
@@ -138,7 +140,7 @@ namespace JALMENO.ModbusOPC
             try
             {
                 // Only raises the stop flag; the poll thread ends after its current pass and
-                // sleep, which may run after Disconnect.
+                // sleep, which may run after Disconnect, but does not reopen the link.
                 Stop();
                 Plc?.Disconnect();
             }
@@ -150,7 +152,7 @@ namespace JALMENO.ModbusOPC
         /// </summary>
         public void Stop()
         {
-            // The flag is never reset, so Connect after Stop starts a thread that exits at once.
+            // Connect clears the flag again.
             StopMoniter = true;
         }
 
@@ -164,6 +166,11 @@ namespace JALMENO.ModbusOPC
                 // The one-second pause keeps a dead link from being hammered once per item in
                 // every pass.
                 Thread.Sleep(1000);
+                // After Release or Stop the link stays closed.
+                if (StopMoniter)
+                {
+                    return;
+                }
                 Connected = false;
                 // Reuses the same client, so address and slave id stay as set in Connect; a
                 // failure leaves Connected false and the next item tries again.
@@ -182,18 +189,16 @@ namespace JALMENO.ModbusOPC
         /// </summary>
         private void ItemMoniter()
         {
-            while (!StopMoniter)
+            while (!StopMoniter && monitreThread == Thread.CurrentThread)
             {
                 // IsBusy tells the loop that a Read or Write from another thread is using the
-                // client, and this pass waits one period.
+                // client, and this pass waits one period; when false, the loop holds the flag.
                 if (IsBusy())
                 {
                     Thread.Sleep(updateRate);
                 }
                 else
                 {
-                    // busy is set outside lockObj, so two threads can both see false and take the
-                    // client together.
                     busy = true;
                     foreach (var item in MoniterItems)
                     {
@@ -699,13 +704,19 @@ namespace JALMENO.ModbusOPC
             return writeBuffer.ToArray();
         }
         /// <summary>
-        /// The lock only guards reading busy; writes to busy elsewhere are not taken under it.
+        /// Takes the flag when it is free, under the lock, so that only one thread at a time gets
+        /// false; the flag is handed back by setting busy to false.
         /// </summary>
         private bool IsBusy()
         {
             lock (lockObj)
             {
-                return busy;
+                if (busy)
+                {
+                    return true;
+                }
+                busy = true;
+                return false;
             }
         }
         private object lockObj = new object();

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
+using System.Threading.Tasks;
 using EasyModbus;
 using Xunit;
 
@@ -89,6 +91,9 @@ namespace JALMENO.ModbusOPC.Tests
                 Assert.True(server.Write(c.write, c.value));
                 Assert.Equal(c.expected, server.Read(c.read));
             }
+            // Callers on several threads at once each get the client to themselves.
+            var parallel = new ParallelOptions { MaxDegreeOfParallelism = 8 };
+            Parallel.For(0, 10000, parallel, i => Assert.Equal(cases[i % cases.Length].expected, server.Read(cases[i % cases.Length].read)));
             server.Release();
         }
 
@@ -136,6 +141,11 @@ namespace JALMENO.ModbusOPC.Tests
 
                 server.Write(output, 5);
                 Assert.True(Plc.WaitFor(() => Notified("in", 5)));
+
+                // Connecting again closes the earlier link.
+                server.Connect();
+                Assert.Single(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                    c => c.RemoteEndPoint.Port == own.Port && c.State == TcpState.Established);
                 server.Release();
             }
         }
@@ -154,6 +164,29 @@ namespace JALMENO.ModbusOPC.Tests
             other.Release();
 
             Assert.False(Notified("in", 8));
+
+            // Connect after Release polls again.
+            server.Connect();
+            Assert.True(Plc.WaitFor(() => Notified("in", 8)));
+            server.Release();
+        }
+
+        [Fact]
+        public void ReplacingOpcItemsDuringAPollKeepsThePollRunning()
+        {
+            var output = Item("out", ItemValueType.INT, RegisterType.Holdingregisters, 500, itemType: ItemType.Write);
+            var items = Enumerable.Range(0, 20).Select(i => Item("in" + i, ItemValueType.INT, RegisterType.Holdingregisters, 500)).Append(output).ToList();
+            var server = Connect(plc.Port, items.ToArray());
+
+            for (int i = 0; i < 100; i++)
+            {
+                server.OpcItems = items.ToList();
+                Thread.Sleep(5);
+            }
+            server.Write(output, 6);
+
+            Assert.True(Plc.WaitFor(() => Notified("in19", 6)));
+            server.Release();
         }
     }
 }
