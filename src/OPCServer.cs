@@ -199,7 +199,6 @@ namespace JALMENO.ModbusOPC
                 }
                 else
                 {
-                    busy = true;
                     foreach (var item in MoniterItems)
                     {
                         try
@@ -356,7 +355,6 @@ namespace JALMENO.ModbusOPC
                 while (IsBusy()) { };
                 // Waits by spinning without sleeping, so a caller burns a core for as long as a
                 // poll pass lasts.
-                busy = true;
 
                 int[] values = null;
                 bool[] boolsValues = null;
@@ -422,7 +420,6 @@ namespace JALMENO.ModbusOPC
             try
             {
                 while (IsBusy()) { };
-                busy = true;
                 // The BOOL branch below converts from the raw value, so checkedValue is only used
                 // for register writes.
                 var checkedValue = CheckValueType(item, value);
