@@ -118,8 +118,8 @@ namespace JALMENO.ModbusOPC
                 StopMoniter = false;
                 if (IsRunMonitor)
                 {
-                    monitreThread = new Thread(ItemMoniter) { IsBackground = true };
-                    monitreThread.Start();
+                    monitorThread = new Thread(ItemMoniter) { IsBackground = true };
+                    monitorThread.Start();
                 }
                 Logger.Info($"【{ServerName}】监听{MoniterItems?.Count}项成功。");
             }
@@ -181,7 +181,7 @@ namespace JALMENO.ModbusOPC
             catch { }
         }
         private bool busy = false;
-        private Thread monitreThread;
+        private Thread monitorThread;
         private bool IsRunMonitor = true;
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace JALMENO.ModbusOPC
         /// </summary>
         private void ItemMoniter()
         {
-            while (!StopMoniter && monitreThread == Thread.CurrentThread)
+            while (!StopMoniter && monitorThread == Thread.CurrentThread)
             {
                 // IsBusy tells the loop that a Read or Write from another thread is using the
                 // client, and this pass waits one period; when false, the loop holds the flag.
@@ -306,14 +306,14 @@ namespace JALMENO.ModbusOPC
             {
                 if (item.Value is Array arr)
                 {
-                    var intArr = arr.OfType<object>().ToArray();
+                    var states = arr.OfType<object>().ToArray();
                     var oldArr = ItemValue[key] as Array;
                     // No stored array yet, e.g. the first read or the item was scalar before, so
                     // it always counts as a change.
                     if (oldArr == null)
                     {
                         ItemValue[key] = item.Value;
-                        OnDataChanged?.Invoke(this, new DataChangedEventArgs(ServerName, "", ItemDic[key].ItemName, intArr));
+                        OnDataChanged?.Invoke(this, new DataChangedEventArgs(ServerName, "", ItemDic[key].ItemName, states));
                         return;
                     }
                     // Assumes the old array is at least as long as the new one; a shorter one
@@ -323,17 +323,17 @@ namespace JALMENO.ModbusOPC
                         if (arr.GetValue(i).ToString() != oldArr.GetValue(i).ToString())
                         {
                             ItemValue[key] = item.Value;
-                            OnDataChanged?.Invoke(this, new DataChangedEventArgs(ServerName, "", ItemDic[key].ItemName, intArr));
+                            OnDataChanged?.Invoke(this, new DataChangedEventArgs(ServerName, "", ItemDic[key].ItemName, states));
                             return;
                         }
                     }
                 }
                 else
                 {
-                    var dic = ItemValue[key];
+                    var oldValue = ItemValue[key];
                     // A null stored value counts as a change, so the first read of a point with no
                     // initial Value always fires.
-                    if (dic == null || item.Value.ToString() != dic.ToString())
+                    if (oldValue == null || item.Value.ToString() != oldValue.ToString())
                     {
                         ItemValue[key] = item.Value;
                         OnDataChanged?.Invoke(this, new DataChangedEventArgs(ServerName, "", ItemDic[key].ItemName, new object[] { item.Value }));
