@@ -578,8 +578,7 @@ namespace JALMENO.ModbusOPC
             {
                 // The whole register set becomes one string, so ItemCount plays no part for String
                 // items.
-                string str = ModbusClient.ConvertRegistersToString(values, 0, values.Length);
-                newValues.Add(str);
+                newValues.Add(ModbusClient.ConvertRegistersToString(values, 0, values.Length));
             }
             else
             {
@@ -597,13 +596,11 @@ namespace JALMENO.ModbusOPC
                     {
                         // Element i takes registers 2i and 2i+1, e.g. i = 1 uses values[2] and
                         // values[3], in the item's word order.
-                        var intValue = ModbusClient.ConvertRegistersToInt(values.Skip(i * 2).Take(2).ToArray(), opcItem.Order);
-                        newValues.Add(intValue);
+                        newValues.Add(ModbusClient.ConvertRegistersToInt(values.Skip(i * 2).Take(2).ToArray(), opcItem.Order));
                     }
                     else if (opcItem.ItemValueType == ItemValueType.REAL)
                     {
-                        var floatValue = ModbusClient.ConvertRegistersToFloat(values.Skip(i * 2).Take(2).ToArray(), opcItem.Order);
-                        newValues.Add(floatValue);
+                        newValues.Add(ModbusClient.ConvertRegistersToFloat(values.Skip(i * 2).Take(2).ToArray(), opcItem.Order));
                     }
                     else if (opcItem.ItemValueType == ItemValueType.BOOL)
                     {
@@ -636,8 +633,7 @@ namespace JALMENO.ModbusOPC
             {
                 // Register count follows the string's length, not ItemCount, so a long text can
                 // write past the item's range.
-                int[] values = ModbusClient.ConvertStringToRegisters(value.ToString());
-                writeBuffer.AddRange(values);
+                writeBuffer.AddRange(ModbusClient.ConvertStringToRegisters(value.ToString()));
                 return writeBuffer.ToArray();
             }
             if (value is Array arr)
@@ -654,13 +650,11 @@ namespace JALMENO.ModbusOPC
                     {
                         // Each DINT element adds two registers in the item's word order, e.g. 2
                         // elements give 4 registers.
-                        var values = ModbusClient.ConvertIntToRegisters(Convert.ToInt32(arr.GetValue(i)), opcItem.Order);
-                        writeBuffer.AddRange(values);
+                        writeBuffer.AddRange(ModbusClient.ConvertIntToRegisters(Convert.ToInt32(arr.GetValue(i)), opcItem.Order));
                     }
                     else if (opcItem.ItemValueType == ItemValueType.REAL)
                     {
-                        var values = ModbusClient.ConvertFloatToRegisters(Convert.ToSingle(arr.GetValue(i)), opcItem.Order);
-                        writeBuffer.AddRange(values);
+                        writeBuffer.AddRange(ModbusClient.ConvertFloatToRegisters(Convert.ToSingle(arr.GetValue(i)), opcItem.Order));
                     }
                 }
             }
@@ -672,13 +666,11 @@ namespace JALMENO.ModbusOPC
                 }
                 else if (opcItem.ItemValueType == ItemValueType.DINT)
                 {
-                    var values = ModbusClient.ConvertIntToRegisters(Convert.ToInt32(value), opcItem.Order);
-                    writeBuffer.AddRange(values);
+                    writeBuffer.AddRange(ModbusClient.ConvertIntToRegisters(Convert.ToInt32(value), opcItem.Order));
                 }
                 else if (opcItem.ItemValueType == ItemValueType.REAL)
                 {
-                    var values = ModbusClient.ConvertFloatToRegisters(Convert.ToSingle(value), opcItem.Order);
-                    writeBuffer.AddRange(values);
+                    writeBuffer.AddRange(ModbusClient.ConvertFloatToRegisters(Convert.ToSingle(value), opcItem.Order));
                 }
             }
             return writeBuffer.ToArray();
